@@ -78,14 +78,12 @@ namespace LS_ReaderWriterLockSlim
             for (int i = 1; i <= 25; i++)
             {
                 int id = i; // Necessario: la variabile del ciclo non va catturata dalla lambda
-                // The writer check below uses RitardoScrittura (10) as the modulus, so writers
-                // start only for ids 1, 11 and 21.
                 tasks.Add(Task.Factory.StartNew(
                     // Questa espressione Lambda esegue la routine Leggi, passando id come parametro
                     () => Leggi(id), TaskCreationOptions.LongRunning));
 
                 // Avvia un task per eseguire il metodo Scrivi. Un threads ogni dieci eseguirà una scrittura
-                if (((id - 1) % RitardoScrittura) == 0)
+                if (((id - 1) % 10) == 0)
                    tasks.Add(Task.Factory.StartNew(
                        // Questa espressione Lambda esegue la routine Scrivi, passando id come parametro
                        () => Scrivi(id), TaskCreationOptions.LongRunning));
